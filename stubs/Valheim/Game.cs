@@ -119,7 +119,6 @@ public class ZNetView : MonoBehaviour
     public void ResetZDO() => m_zdo = null;
 
     public void Register(string name, Action<long> handler) => m_functions[name] = handler;
-    public void Register<T>(string name, Action<long, T> handler) => m_functions[name] = handler;
     public void InvokeRPC(string method, params object[] parameters) => InvokeRPC(Everybody, method, parameters);
 
     // This process is every peer, so the handler runs here.
