@@ -8,7 +8,7 @@ using ValBall;
 var world = new World();
 world.Load(typeof(ValBallPlugin).Assembly);
 var boar = world.Spawn<Character>("Boar", new Vector3(0, 0, 5));
-world.Throw(world.NewItem("ValBall"), boar.GetComponent<Collider>(), boar.transform.position);
+world.Throw(ValBallPlugin.NewItem("ValBall"), boar.GetComponent<Collider>(), boar.transform.position);
 
 Console.WriteLine("--- plugin log ---");
 Console.Write(world.Log);

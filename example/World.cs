@@ -84,8 +84,6 @@ public sealed class World
 
     public T Spawn<T>(string prefab, Vector3 at) => Object.Instantiate(Scene.GetPrefab(prefab), at, Quaternion.identity).GetComponent<T>();
 
-    public ItemDrop.ItemData NewItem(string prefab) => ValBallPlugin.NewItem(prefab);
-
     /// <summary>
     /// The player's ball hits the target at the point, as a thrown ValBall does.
     /// </summary>

@@ -79,7 +79,7 @@ namespace ValBallCompatibility.Tests
 
         private ItemDrop.ItemData FilledBall(string prefab, string cargo)
         {
-            var ball = world.NewItem("ValBall_Full");
+            var ball = ValBallPlugin.NewItem("ValBall_Full");
             ball.m_customData["valball.prefab"] = prefab;
             ball.m_customData["solrerix.valball.cargo"] = cargo;
             return ball;
@@ -103,7 +103,7 @@ namespace ValBallCompatibility.Tests
             Assert.Contains("Capture helper initialization failed", world.Log);
             Assert.Contains("Unreviewed ValBall binary", world.Log);
             var boar = Spawn("Boar");
-            var thrown = Throw(world.NewItem("ValBall"), boar);
+            var thrown = Throw(ValBallPlugin.NewItem("ValBall"), boar);
             thrown.OnHit(boar.GetComponent<Collider>(), boar.transform.position, false);
             Assert.True(boar);
             Assert.Single(Held("ValBall"));
@@ -116,7 +116,7 @@ namespace ValBallCompatibility.Tests
             Start(server: false);
             var boar = Spawn("Boar");
             Assert.Equal("Capture is waiting for matching server settings or requires log review.", Label(boar));
-            Throw(world.NewItem("ValBall"), boar);
+            Throw(ValBallPlugin.NewItem("ValBall"), boar);
             Assert.True(boar);
             Assert.Single(Held("ValBall"));
         }
@@ -138,7 +138,7 @@ namespace ValBallCompatibility.Tests
         {
             Start();
             var boar = Spawn("Boar");
-            Throw(world.NewItem("ValBall"), boar);
+            Throw(ValBallPlugin.NewItem("ValBall"), boar);
             Assert.False(boar);
             var ball = Assert.Single(Held("ValBall_Full"));
             Assert.Equal("Boar", ball.m_customData["valball.prefab"]);
@@ -150,13 +150,13 @@ namespace ValBallCompatibility.Tests
 
             var carted = Spawn("Boar");
             new GameObject("Cart").AddComponent<Vagon>().AttachTo(carted.gameObject);
-            Throw(world.NewItem("ValBall"), carted);
+            Throw(ValBallPlugin.NewItem("ValBall"), carted);
             Assert.True(carted);
             Assert.Single(Held("ValBall"));
             Assert.Equal("Detach the cart before capturing this animal.", Player.m_messages.Last());
 
-            while (Player.GetInventory().AddItem(world.NewItem("ValBall"))) { }
-            Throw(world.NewItem("ValBall"), Spawn("Boar"));
+            while (Player.GetInventory().AddItem(ValBallPlugin.NewItem("ValBall"))) { }
+            Throw(ValBallPlugin.NewItem("ValBall"), Spawn("Boar"));
             Assert.Contains(ItemDrop.s_instances, d => d.m_itemData.m_customData.TryGetValue("valball.prefab", out string p) && p == "Boar");
         }
 
@@ -168,7 +168,7 @@ namespace ValBallCompatibility.Tests
             boar.SetLevel(3);
             boar.SetTamed(true);
             Zdo(boar).Set(ZDOVars.s_tamedName, "Bacon");
-            Throw(world.NewItem("ValBall"), boar);
+            Throw(ValBallPlugin.NewItem("ValBall"), boar);
             Throw(Held("ValBall_Full").Single(), null, new Vector3(0, 0, 10));
             var released = Assert.Single(Character.GetAllCharacters(), c => c.name == "Boar(Clone)");
             Assert.Equal(3, released.GetLevel());
@@ -194,7 +194,7 @@ namespace ValBallCompatibility.Tests
                 seabed.transform.position = new Vector3(x, x == 0 ? 27 : 9, 0);
                 seabed.AddComponent<BoxCollider>().size = new Vector3(20, 2, 20);
             }
-            var ball = world.NewItem("ValBall_Full");
+            var ball = ValBallPlugin.NewItem("ValBall_Full");
             CapturedCreature.FromCharacter(Spawn("Serpent", 1, -50)).Write(ball);
             Throw(ball, null, new Vector3(0, 30, 0));
             Assert.Single(Held("ValBall_Full"));
@@ -213,12 +213,12 @@ namespace ValBallCompatibility.Tests
             world.Item("Wood", 2);
             var horse = Spawn("rae_OdinHorse");
             horse.SetTamed(true);
-            string cargo = Bag(world.NewItem("Wood"));
+            string cargo = Bag(ValBallPlugin.NewItem("Wood"));
             Zdo(horse).Set("HorseMaterial", 2);
             Zdo(horse).Set("HaveArmor", true);
             Zdo(horse).Set("IsWaiting", true);
             Zdo(horse).Set("rae_saddlebags", cargo);
-            Throw(world.NewItem("ValBall"), horse);
+            Throw(ValBallPlugin.NewItem("ValBall"), horse);
             var ball = Held("ValBall_Full").Single();
             Assert.Equal(("2", "1", "1", cargo), (ball.m_customData["solrerix.valball.coat"], ball.m_customData["solrerix.valball.armor"],
                 ball.m_customData["solrerix.valball.waiting"], ball.m_customData["solrerix.valball.cargo"]));
@@ -229,9 +229,9 @@ namespace ValBallCompatibility.Tests
             var other = Spawn("rae_OdinHorse");
             other.SetTamed(true);
             var open = new GameObject("Saddlebags").AddComponent<Container>();
-            open.GetInventory().AddItem(world.NewItem("Wood"));
+            open.GetInventory().AddItem(ValBallPlugin.NewItem("Wood"));
             HorseSaddlebags.s_containerCache[Zdo(other).m_uid] = open;
-            Throw(world.NewItem("ValBall"), other);
+            Throw(ValBallPlugin.NewItem("ValBall"), other);
             Assert.True(other);
             Assert.Equal("Capture refused; animal was not removed. Check the log.", Player.m_messages.Last());
             Assert.Contains("Saddlebag cache differs from network state", world.Log);
@@ -242,7 +242,7 @@ namespace ValBallCompatibility.Tests
         {
             Start();
             world.Item("Wood", 2);
-            var wood = world.NewItem("Wood");
+            var wood = ValBallPlugin.NewItem("Wood");
             wood.m_stack = 3;
             Assert.Equal(1 + 6, FilledBall("rae_OdinHorse", Bag(wood)).GetWeight());
             Assert.Equal(100000, FilledBall("rae_OdinHorse", "not base64").GetWeight());
@@ -257,7 +257,7 @@ namespace ValBallCompatibility.Tests
             Start();
             world.Item("CopperOre", 10, teleportable: false);
             var inventory = Player.GetInventory();
-            inventory.AddItem(FilledBall("rae_OdinHorse", Bag(world.NewItem("CopperOre"))));
+            inventory.AddItem(FilledBall("rae_OdinHorse", Bag(ValBallPlugin.NewItem("CopperOre"))));
             Assert.False(inventory.IsTeleportable(false));
             world.Zone.SetGlobalKey("TeleportAll");
             Assert.True(inventory.IsTeleportable(false));
@@ -292,7 +292,7 @@ namespace ValBallCompatibility.Tests
             var born = Character.GetAllCharacters().Single(c => c.name == "Boar_piggy(Clone)");
             Assert.True(Zdo(born).GetBool("solrerix.valball.bred"));
             born.SetHealth(1);
-            Throw(world.NewItem("ValBall"), born);
+            Throw(ValBallPlugin.NewItem("ValBall"), born);
             Assert.Equal("1", Held("ValBall_Full").Single().m_customData["solrerix.valball.bred"]);
             Assert.Equal(0, Player.GetSkills().GetSkillLevel(ValBallPlugin.ValMasterSkill));
 
@@ -314,7 +314,7 @@ namespace ValBallCompatibility.Tests
             Assert.Contains("Capture rules rejected; new captures disabled. Invalid species progression entry 'Boar:five:'", world.Log);
             Assert.Equal("This creature is not supported for capture.", Label(boar));
 
-            var ball = world.NewItem("ValBall_Full");
+            var ball = ValBallPlugin.NewItem("ValBall_Full");
             CapturedCreature.FromCharacter(boar).Write(ball);
             Throw(ball, null, new Vector3(0, 0, 10));
             Assert.Equal("Released Boar.", Player.m_messages.Last());
@@ -325,9 +325,9 @@ namespace ValBallCompatibility.Tests
         {
             Start();
             checks.Patch(AccessTools.Method(typeof(ItemDrop), "DropItem"), new HarmonyMethod(typeof(JobTests), nameof(FailDrop)));
-            while (Player.GetInventory().AddItem(world.NewItem("ValBall"))) { }
+            while (Player.GetInventory().AddItem(ValBallPlugin.NewItem("ValBall"))) { }
             var boar = Spawn("Boar");
-            Throw(world.NewItem("ValBall"), boar);
+            Throw(ValBallPlugin.NewItem("ValBall"), boar);
             Assert.False(boar);
             Assert.Equal("Capture stopped. Keep the session unchanged and review the recovery log.", Player.m_messages.Last());
             string record = Assert.Single(Directory.GetFiles(Path.Combine(Paths.BepInExRootPath, "ValBallRecovery")));
