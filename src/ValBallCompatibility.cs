@@ -334,19 +334,19 @@ public sealed class Plugin : BaseUnityPlugin
 
     private static bool Release(object __instance, object __0, ItemDrop.ItemData __1, Vector3 __2, Player __3)
     {
-        var self = instance; GameObject creature = null; Journal journal = null; bool committed = false, unavailableReurn = false;
+        var self = instance; GameObject creature = null; Journal journal = null; bool committed = false, unavailableReturn = false;
         try
         {
             string prefab = Native.Read<string>(__0, "Prefab"); GameObject prefabObject = ZNetScene.instance.GetPrefab(prefab);
             if (!prefabObject || !prefabObject.GetComponent<Character>())
             {
                 // Missing mod: the filled, uncommitted ball is preserved exactly; no storage, XP or creature overwrite occurs.
-                unavailableReurn = true; Deliver(Single(__1), __2, __3); Tell(__3, "Creature mod is missing. Filled ball returned."); return false;
+                unavailableReturn = true; Deliver(Single(__1), __2, __3); Tell(__3, "Creature mod is missing. Filled ball returned."); return false;
             }
             Rules.Catalog.TryGetValue(prefab, out Species rule);
             Vector3 at = __2 + Vector3.up * .2f;
             if (rule != null && rule.WaterDepth > 0 && !WaterPosition(__2, rule, out at, out string why))
-            { unavailableReurn = true; Deliver(Single(__1), __2, __3); Tell(__3, why); return false; }
+            { unavailableReturn = true; Deliver(Single(__1), __2, __3); Tell(__3, why); return false; }
             if (__1.m_customData.TryGetValue("solrerix.valball.cargo", out string cargo) && cargo.Length > 0) Cargo.Load(cargo);
             // This throws before the journal or spawn, so the catch path only returns the filled
             // ball.
@@ -394,7 +394,7 @@ public sealed class Plugin : BaseUnityPlugin
         }
         catch (Exception e)
         {
-            if (!committed && !unavailableReurn)
+            if (!committed && !unavailableReturn)
             {
                 try
                 {
@@ -409,7 +409,7 @@ public sealed class Plugin : BaseUnityPlugin
                         ZNetScene.instance.Destroy(creature);
                         if (rollbackView.IsValid()) throw new InvalidOperationException("Rollback did not remove creature network state.");
                     }
-                    unavailableReurn = true; Deliver(Single(__1), __2, __3); journal?.Complete();
+                    unavailableReturn = true; Deliver(Single(__1), __2, __3); journal?.Complete();
                     self.Logger.LogError("Release rolled back; filled ball returned. " + e); Tell(__3, "Release failed; filled ball returned. Check the log before retrying."); return false;
                 }
                 catch (Exception rb) { self.Logger.LogError("Release rollback uncertain: " + rb); }
