@@ -70,7 +70,7 @@ public sealed class Plugin : BaseUnityPlugin
     private Native native;
     private Dictionary<string, Species> species = new();
     private Harmony harmony;
-    private global::ConditionalConfigSync.ConfigSync sync;
+    private ConditionalConfigSync.ConfigSync sync;
     private ConfigEntry<string> progression;
     private bool ready, faulted;
     [ThreadStatic] private static int breeding;
@@ -219,7 +219,7 @@ public sealed class Plugin : BaseUnityPlugin
         // Only characters that wake while Procreate or GrowUpdate runs on this thread are marked
         // as bred.
         if (breeding <= 0) return;
-        var view = ((Component)__instance).GetComponent<ZNetView>();
+        var view = __instance.GetComponent<ZNetView>();
         if (view && view.IsValid() && view.IsOwner()) view.GetZDO().Set("solrerix.valball.bred", true);
     }
 
