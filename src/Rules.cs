@@ -19,7 +19,7 @@ internal static class Rules
         new Species("Lox", 40, "defeated_dragon", false, 60, radius: 1.5f),
         new Species("Hen", 30, "defeated_goblinking", false, radius: .4f),
         new Species("Asksvin", 60, "defeated_queen", true, 80),
-        new Species("rae_OdinHorse", 30, "defeated_eikthyr", false, 40, radius: 1.2f),
+        new Species(ExtraState.HorseId, 30, "defeated_eikthyr", false, 40, radius: 1.2f),
         new Species("rae_Offspring_Normal", 30, "defeated_eikthyr", false, young: true),
         new Species("Serpent", 80, "defeated_dragon", true, 100, 4, 2.5f, 1800),
     }.ToDictionary(s => s.Name);

@@ -81,7 +81,7 @@ public sealed class Plugin : BaseUnityPlugin
         harmony = new Harmony(Id);
         progression = Config.Bind("Capture", "Species progression", Rules.DefaultProgression,
             "Exact reviewed prefab:ValMasterLevel:worldBossKey entries separated by semicolons. Omit a species to disable new capture. Already-filled balls remain releasable. Already-tamed supported pets bypass skill and boss gates.");
-        sync = new("solrerix.ValBallCompatibility") { DisplayName = "ValBall Compatibility", CurrentVersion = Version, MinimumRequiredVersion = Version, ModRequired = true };
+        sync = new(Id) { DisplayName = "ValBall Compatibility", CurrentVersion = Version, MinimumRequiredVersion = Version, ModRequired = true };
         sync.AddLockingConfigEntry(Config.Bind("General", "Lock server settings", true,
             "Enforce this helper and ValBall gameplay settings from the server. Map/UI preferences remain local."));
         sync.AddConfigEntry(progression, ConditionalConfigSync.ConfigSyncMode.ServerToClient);
