@@ -412,7 +412,7 @@ public sealed class Plugin : BaseUnityPlugin
                     unavailableReturn = true; Deliver(Single(__1), __2, __3); journal?.Complete();
                     self.Logger.LogError("Release rolled back; filled ball returned. " + e); Tell(__3, "Release failed; filled ball returned. Check the log before retrying."); return false;
                 }
-                catch (Exception rb) { self.Logger.LogError("Release rollback uncertain: " + rb); }
+                catch (Exception rollbackError) { self.Logger.LogError("Release rollback uncertain: " + rollbackError); }
             }
             self.faulted = true;
             self.Logger.LogError("Release stopped after an uncertain operation; no automatic replay/refund. Recovery record: " + journal?.PathName + "\n" + e);
